@@ -25,7 +25,17 @@ namespace TallyDues.License
     /// </summary>
     internal static class Portal
     {
-        private const string PortalUrl = "https://slm.jalrazo.cloud";
+        /// <summary>
+        /// LICENSE_PORTAL_URL, when set, points the client at another portal; read at each request.
+        /// </summary>
+        private static string PortalUrl
+        {
+            get
+            {
+                string setting = Environment.GetEnvironmentVariable("LICENSE_PORTAL_URL");
+                return string.IsNullOrEmpty(setting) ? "https://slm.jalrazo.cloud" : setting;
+            }
+        }
 
         public static SignedAnswer Post(string endpoint, Dictionary<string, object> body, string expectedNonce)
         {
