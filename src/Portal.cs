@@ -42,11 +42,11 @@ namespace TallyDues.License
             var json = new JavaScriptSerializer().Serialize(body);
             var response = Send(endpoint, json);
             var answer = Read(response);
-            // The three checks share code 31. A reply must be signed, say ok, and echo this
+            // The three checks share BadResponse. A reply must be signed, say ok, and echo this
             // request's nonce, which stops a replay of an older signed answer.
-            if (!IsTrusted(answer.PayloadRaw, answer.Signature)) throw new PortalException(31);
-            if (AsString(answer.Payload, "result") != "ok") throw new PortalException(31);
-            if (AsString(answer.Payload, "nonce") != expectedNonce) throw new PortalException(31);
+            if (!IsTrusted(answer.PayloadRaw, answer.Signature)) throw new PortalException(ExitCodes.BadResponse);
+            if (AsString(answer.Payload, "result") != "ok") throw new PortalException(ExitCodes.BadResponse);
+            if (AsString(answer.Payload, "nonce") != expectedNonce) throw new PortalException(ExitCodes.BadResponse);
             return answer;
         }
 
@@ -80,8 +80,8 @@ namespace TallyDues.License
         {
             // Fail closed: an unconfigured build must not send signed
             // activation/verification requests.
-            if (!Config.IsConfigured) throw new PortalException(32);
-            if (!PortalUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) throw new PortalException(32);
+            if (!Config.IsConfigured) throw new PortalException(ExitCodes.NotConfigured);
+            if (!PortalUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) throw new PortalException(ExitCodes.NotConfigured);
             // This sets the process-wide protocol, so it affects every other request in the
             // process.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -102,19 +102,19 @@ namespace TallyDues.License
             catch (WebException exception)
             {
                 var response = exception.Response as HttpWebResponse;
-                // No HTTP response means a network failure (30), as opposed to a portal refusal.
-                if (response == null) throw new PortalException(30);
+                // No HTTP response means a network failure, as opposed to a portal refusal.
+                if (response == null) throw new PortalException(ExitCodes.Network);
                 using (response) throw new PortalException(ErrorFrom(response));
             }
-            catch (IOException) { throw new PortalException(30); }
+            catch (IOException) { throw new PortalException(ExitCodes.Network); }
         }
 
         private static int ErrorFrom(HttpWebResponse response)
         {
             // A transient infrastructure status may have no portal JSON body.
-            if ((int)response.StatusCode >= 500) return 30;
+            if ((int)response.StatusCode >= 500) return ExitCodes.Network;
             // Rate-limited.
-            if (response.StatusCode == (HttpStatusCode)429) return 25;
+            if (response.StatusCode == (HttpStatusCode)429) return ExitCodes.RateLimited;
             try
             {
                 var body = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(ReadBody(response));
@@ -124,7 +124,7 @@ namespace TallyDues.License
             }
             catch (Exception) { }
             // Any unrecognised error is treated as a protocol failure.
-            return 31;
+            return ExitCodes.BadResponse;
         }
 
         private static string ReadBody(HttpWebResponse response)
@@ -133,8 +133,9 @@ namespace TallyDues.License
         }
 
         private static readonly Dictionary<string, int> ErrorCodes = new Dictionary<string, int> {
-            {"invalid_key", 20}, {"expired", 21}, {"revoked", 22}, {"subscription_suspended", 23},
-            {"key_used", 24}, {"limit_reached", 24}, {"rate_limited", 25}
+            {"invalid_key", ExitCodes.InvalidKey}, {"expired", ExitCodes.KeyExpired}, {"revoked", ExitCodes.Revoked},
+            {"subscription_suspended", ExitCodes.Suspended}, {"key_used", ExitCodes.KeyUsed},
+            {"limit_reached", ExitCodes.KeyUsed}, {"rate_limited", ExitCodes.RateLimited}
         };
 
         private static SignedAnswer Read(string text)
@@ -153,11 +154,11 @@ namespace TallyDues.License
                 };
                 // An empty signature is rejected here, before Convert.FromBase64String would
                 // accept it.
-                if (answer.Payload == null || answer.Signature.Length == 0) throw new PortalException(31);
+                if (answer.Payload == null || answer.Signature.Length == 0) throw new PortalException(ExitCodes.BadResponse);
                 return answer;
             }
             catch (PortalException) { throw; }
-            catch (Exception) { throw new PortalException(31); }
+            catch (Exception) { throw new PortalException(ExitCodes.BadResponse); }
         }
 
         /// <summary>
@@ -168,7 +169,7 @@ namespace TallyDues.License
         {
             // Object value scanner: skip JSON string escapes, find the balancing right brace.
             int keyAt = text.IndexOf("\"payload\":", StringComparison.Ordinal);
-            if (keyAt < 0) throw new PortalException(31);
+            if (keyAt < 0) throw new PortalException(ExitCodes.BadResponse);
             int start = keyAt + "\"payload\":".Length;
             int depth = 0;
             bool inString = false;
@@ -188,7 +189,7 @@ namespace TallyDues.License
                 if (c == '}' && --depth == 0) return text.Substring(start, i - start + 1).Replace("\\/", "/");
             }
             // Unbalanced braces mean the reply is malformed.
-            throw new PortalException(31);
+            throw new PortalException(ExitCodes.BadResponse);
         }
     }
 }
