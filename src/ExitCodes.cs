@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-
 namespace TallyDues.License
 {
     internal static class ExitCodes

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Globalization;
 using System.Web.Script.Serialization;
-using Microsoft.Win32;
 
 namespace TallyDues.License
 {
@@ -152,8 +151,8 @@ namespace TallyDues.License
             var temp = this.SealKeyPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                var protectedbytes = ProtectedData.Protect(created, null, DataProtectionScope.LocalMachine);
-                File.WriteAllText(temp, Convert.ToBase64String(protectedbytes), Encoding.ASCII);
+                var protectedBytes = ProtectedData.Protect(created, null, DataProtectionScope.LocalMachine);
+                File.WriteAllText(temp, Convert.ToBase64String(protectedBytes), Encoding.ASCII);
                 // First use: Move (CREATE_NEW on the target). A concurrent first-use
                 // creator may win that race; our temp file is then discarded and the
                 // caller reads the winner's file.
