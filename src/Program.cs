@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Threading;
@@ -351,9 +352,9 @@ namespace TallyDues.License
         static int OpenRenewal()
         {
             if (!Config.IsConfigured) return ExitCodes.NotConfigured;
-            string text = "https://slm.jalrazo.example";
+            string baseAddress = "https://slm.jalrazo.example";
             // TrimEnd avoids a double slash if the base address ends with one.
-            var startInfo = new System.Diagnostics.ProcessStartInfo(text.TrimEnd('/') + "/portal");
+            var startInfo = new System.Diagnostics.ProcessStartInfo(baseAddress.TrimEnd('/') + "/portal");
             startInfo.UseShellExecute = true;
             System.Diagnostics.Process.Start(startInfo);
             return ExitCodes.Ok;
@@ -426,7 +427,7 @@ namespace TallyDues.License
             using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
                 generator.GetBytes(bytes);
             // Lowercase hex, two characters per byte, so the result is always 64 characters long.
-            return string.Concat(System.Linq.Enumerable.Select(bytes, (byte b) => b.ToString("x2")));
+            return string.Concat(bytes.Select(b => b.ToString("x2")));
         }
 
         static string ShowDate(DateTimeOffset date) { return date.LocalDateTime.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture); }
