@@ -90,10 +90,10 @@ namespace TallyDues.License
 
         async void OnRelease(object sender, EventArgs e)
         {
-            string ask =
+            string askRelease =
                 "Release your TallyDues license and uninstall TallyDues from this PC?\r\n\r\nThe license server " +
                 "must confirm the release first. If it does not, nothing is released or uninstalled.";
-            if (MessageBox.Show(this, ask, this.Text, MessageBoxButtons.YesNo,
+            if (MessageBox.Show(this, askRelease, this.Text, MessageBoxButtons.YesNo,
                     MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
 
             SetBusy(true, "Releasing your license...");
@@ -127,18 +127,18 @@ namespace TallyDues.License
             string uninstaller = FindUninstaller();
             if (uninstaller == null)
             {
-                const string msg = "Your license is released. The TallyDues uninstaller was not found, so " +
+                const string noUninstaller = "Your license is released. The TallyDues uninstaller was not found, so " +
                     "please uninstall TallyDues from Windows Settings > Apps.";
-                MessageBox.Show(this, msg, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(this, noUninstaller, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 this.Close();
                 return;
             }
-            string ask2 =
+            string askUninstall =
                 "The license server confirmed that your license is released.\r\n\r\n" +
                 "Uninstall TallyDues from this PC now?\r\n\r\n" +
                 "If you choose No, TallyDues stays installed without a license. You can uninstall it later " +
                 "from Start Menu > TallyDues > Uninstall TallyDues.";
-            if (MessageBox.Show(this, ask2, this.Text, MessageBoxButtons.YesNo,
+            if (MessageBox.Show(this, askUninstall, this.Text, MessageBoxButtons.YesNo,
                     MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
             {
                 try
@@ -151,9 +151,9 @@ namespace TallyDues.License
                 }
                 catch (Exception)
                 {
-                    const string msg2 = "Your license is released, but the uninstaller could not start. " +
+                    const string startFailed = "Your license is released, but the uninstaller could not start. " +
                         "Please uninstall TallyDues from Windows Settings > Apps.";
-                    MessageBox.Show(this, msg2, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(this, startFailed, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
             this.Close();
